@@ -267,8 +267,8 @@ namespace Mjolnir
             EffectList[] cloned;
             switch (MjolnirConfig.SwingEffects.Value)
             {
-                case SwingEffectsMode.Clone:
-                    // Clone mode keeps the hammer's own lists even when another weapon's attack
+                case SwingEffectsMode.Sledgehammer:
+                    // Sledgehammer mode keeps the hammer's own lists even when another weapon's attack
                     // was borrowed.
                     cloned = new[] { own.m_triggerEffect, own.m_hitEffect, own.m_hitTerrainEffect };
                     break;

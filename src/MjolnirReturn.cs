@@ -281,9 +281,9 @@ namespace Mjolnir
                 transform.rotation = Quaternion.LookRotation(step); // nose on the line of flight
             }
             transform.position = to;
-            if (MjolnirConfig.ThrowStyleSetting.Value == ThrowStyle.Hammer)
+            if (MjolnirConfig.ThrowStyleSetting.Value == ThrowStyle.Tumble)
             {
-                // The model copy spins about its local X axis only in the Hammer throw style.
+                // The model copy spins about its local X axis only in the Tumble throw style.
                 spinAngle += MjolnirConfig.SpinSpeed.Value * Time.deltaTime;
                 pivot.localRotation = Quaternion.Euler(spinAngle, 0f, 0f);
             }
