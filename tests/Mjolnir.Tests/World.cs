@@ -45,6 +45,11 @@ namespace Mjolnir.Tests
             }
         }
 
+        /// <summary>Active objects of that name, such as the effects an attack created.</summary>
+        public static int Count(string name) => Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
+
+        public static HashSet<Transform> Roots() => Object.FindObjectsOfType<Transform>().Where(t => !t.parent).ToHashSet();
+
         /// <summary>Every setting of the plugin, as MjolnirConfig keeps them.</summary>
         public static IEnumerable<ConfigEntryBase> Settings => typeof(MjolnirConfig).GetFields(BindingFlags.Public | BindingFlags.Static)
             .SelectMany(f => f.GetValue(null) is ConfigEntryBase[] list ? list : new[] { (ConfigEntryBase)f.GetValue(null) });
@@ -72,7 +77,7 @@ namespace Mjolnir.Tests
     /// <summary>A local player holding a crafted Mjölnir, and enemies; everything new is removed, and settings reset, on Dispose.</summary>
     internal sealed class Scene : IDisposable
     {
-        private readonly HashSet<Transform> before = Roots();
+        private readonly HashSet<Transform> before = World.Roots();
 
         public Scene(params Vector3[] enemies)
         {
@@ -94,7 +99,7 @@ namespace Mjolnir.Tests
         {
             Game.instance.Logout();
             World.Step();
-            foreach (Transform root in Roots().Except(before))
+            foreach (Transform root in World.Roots().Except(before))
             {
                 Object.Destroy(root.gameObject);
             }
@@ -104,7 +109,5 @@ namespace Mjolnir.Tests
                 World.Save(World.Settings.Select(s => (s, s.DefaultValue)).ToArray());
             }
         }
-
-        private static HashSet<Transform> Roots() => Object.FindObjectsOfType<Transform>().Where(t => !t.parent).ToHashSet();
     }
 }
