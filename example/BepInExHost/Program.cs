@@ -22,7 +22,8 @@ ItemDrop.ItemData hammer = player.GetInventory().AddItem(prefab);
 player.EquipItem(hammer);
 Character[] near = { Spawn<Character>("Dummy", new Vector3(1f, 0f, 1.5f)), Spawn<Character>("Dummy", new Vector3(-1f, 0f, 2f)) };
 Character[] far = { Spawn<Character>("Dummy", new Vector3(0f, 0f, 11f)), Spawn<Character>("Dummy", new Vector3(2f, 0f, 12f)),
-                    Spawn<Character>("Dummy", new Vector3(-3f, 0f, 16f)), Spawn<Character>("Dummy", new Vector3(6f, 0f, 20f)) };
+                    Spawn<Character>("Dummy", new Vector3(-3f, 0f, 15f)), Spawn<Character>("Dummy", new Vector3(-0.9f, 0f, 4f)),
+                    Spawn<Character>("Dummy", new Vector3(6f, 0f, 24f)) };
 string name = LocalizationManager.Instance.GetLocalization().Translate(hammer.m_shared.m_name);
 Console.WriteLine($"== {player.GetPlayerName()} holds {name} (quality {hammer.m_quality}): "
     + $"{LocalizationManager.Instance.GetLocalization().Translate(hammer.m_shared.m_description)}");

@@ -115,11 +115,13 @@ namespace UnityEngine
     {
         public static void Step(float deltaTime = 0.02f)
         {
+            // Routines started during this frame first resume on the next one.
+            List<Coroutine> waiting = Coroutine.Running.ToList();
             Time.Advance(deltaTime);
             Send("FixedUpdate");
             Physics.Simulate(deltaTime);
             Send("Update");
-            foreach (Coroutine coroutine in Coroutine.Running.ToList())
+            foreach (Coroutine coroutine in waiting)
             {
                 if (!coroutine.Advance())
                 {

@@ -45,6 +45,16 @@ namespace Mjolnir.Tests
             }
         }
 
+        /// <summary>Steps frames until the condition holds, at most ten seconds of game time.</summary>
+        public static void StepUntil(Func<bool> condition)
+        {
+            for (int frame = 0; frame < 500 && !condition(); frame++)
+            {
+                Step();
+            }
+            Assert.True(condition(), "the world never reached the expected state");
+        }
+
         /// <summary>Active objects of that name, such as the effects an attack created.</summary>
         public static int Count(string name) => Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
 
@@ -92,6 +102,10 @@ namespace Mjolnir.Tests
         public ItemDrop.ItemData Hammer { get; }
 
         public Character[] Enemies { get; }
+
+        public MjolnirProjectile Thrown => Object.FindObjectsOfType<MjolnirProjectile>().SingleOrDefault();
+
+        public MjolnirReturn Returning => Object.FindObjectsOfType<MjolnirReturn>().SingleOrDefault();
 
         public ItemDrop[] Drops => Object.FindObjectsOfType<ItemDrop>().Where(d => d.m_itemData == Hammer).ToArray();
 
