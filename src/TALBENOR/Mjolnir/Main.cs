@@ -4,6 +4,9 @@ using StressLevelZero.Data;
 using StressLevelZero.Interaction;
 using UnityEngine;
 
+[assembly: MelonModInfo(typeof(TALBENOR.Mjolnir.MjolnirMod), TALBENOR.Mjolnir.BuildInfo.Name, TALBENOR.Mjolnir.BuildInfo.Version,
+    TALBENOR.Mjolnir.BuildInfo.Author, TALBENOR.Mjolnir.BuildInfo.DownloadLink)]
+
 namespace TALBENOR.Mjolnir
 {
     public class MjolnirMod : MelonMod
