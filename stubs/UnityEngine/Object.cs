@@ -35,8 +35,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name;
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
@@ -91,7 +89,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Engine components copy all their data; other classes copy what the engine would save: public
-        /// fields that are not read-only, and fields marked [SerializeField].
+        /// fields that are not read-only.
         /// </summary>
         private static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
@@ -103,8 +101,7 @@ namespace UnityEngine
                 {
                     list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(f => t.Assembly == typeof(Object).Assembly
-                                    || (f.IsPublic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)))
-                                    || f.IsDefined(typeof(SerializeField))));
+                                    || (f.IsPublic && !f.IsInitOnly)));
                 }
                 copiedFields[type] = fields = list.ToArray();
             }
@@ -215,20 +212,10 @@ namespace UnityEngine
             Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
     }
 
-    /// <summary>Marks a non-public field that Instantiate copies.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfValue = true;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -352,7 +339,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
 
         public int childCount => children.Count;
 
@@ -387,8 +374,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 right => rotation * Vector3.right;
-
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix =>
             (parentTransform ? parentTransform.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);

@@ -24,7 +24,6 @@ namespace UnityEngine
     {
         Sphere,
         Cone,
-        Box,
         Mesh,
         MeshRenderer,
         SkinnedMeshRenderer,

@@ -1,5 +1,5 @@
 // Stand-in for the game engine (UnityEngine): box colliders tested by their bounds, and rigidbodies moved
-// by forces, gravity and drag above a flat floor at height 0. Layers are not modelled: every mask takes
+// by forces and gravity above a flat floor at height 0. Layers are not modelled: every mask takes
 // every collider. Written from what the mods and the stand-in games call; not the engine.
 using System;
 using System.Linq;
@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true;
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
@@ -36,7 +35,6 @@ namespace UnityEngine
     {
         public Vector3 velocity;
         public float mass = 1f;
-        public float drag;
         public bool useGravity = true;
         public bool isKinematic;
         private Vector3 force;
@@ -48,7 +46,6 @@ namespace UnityEngine
             if (!isKinematic)
             {
                 velocity += (force / mass + (useGravity ? Physics.gravity : Vector3.zero)) * deltaTime;
-                velocity *= Math.Max(0f, 1f - drag * deltaTime);
                 Vector3 next = transform.position + velocity * deltaTime;
                 if (next.y < 0f)
                 {
@@ -65,7 +62,7 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-        private static Collider[] Colliders => Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+        private static Collider[] Colliders => Object.FindObjectsOfType<Collider>();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
                                                QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

@@ -114,7 +114,6 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        public float widthMultiplier = 1f;
         public Gradient colorGradient = new Gradient();
     }
 

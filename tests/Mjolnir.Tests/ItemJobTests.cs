@@ -9,19 +9,13 @@ namespace Mjolnir.Tests
     /// <summary>Jobs 2 to 7: the settings, the item, its stats, its primary attack, swing effects and tiers.</summary>
     public class ItemJobTests
     {
-        private static ItemDrop.ItemData.SharedData Shared => World.Prefab("TC_Mjolnir").GetComponent<ItemDrop>().m_itemData.m_shared;
-
         [Fact]
         public void SavingTheCfgWhileTheGameRunsReloadsItAndReappliesTheItemSettings()
         {
             using var scene = new Scene();
             File.WriteAllText(World.Plugin.Config.ConfigFilePath,
                 File.ReadAllText(World.Plugin.Config.ConfigFilePath).Replace("LightningDamage = 20", "LightningDamage = 35"));
-            for (int wait = 0; wait < 500 && MjolnirConfig.LightningDamage.Value != 35f; wait++)
-            {
-                System.Threading.Thread.Sleep(10);
-                World.Step();
-            }
+            World.StepUntil(() => MjolnirConfig.LightningDamage.Value == 35f);
 
             Assert.Contains("Config reloaded: ", World.Log);
             Assert.Contains("LightningDamage=35", World.Log);
@@ -36,10 +30,10 @@ namespace Mjolnir.Tests
 
             Assert.Same(hammer, ZNetScene.instance.GetPrefab("TC_Mjolnir"));
             Assert.NotSame(World.Prefab("SledgeIron"), hammer);
-            Assert.Equal(55f, Shared.m_damages.m_blunt);
+            Assert.Equal(55f, World.Shared.m_damages.m_blunt);
             Assert.NotNull(ItemStand.GetAttachPrefab(hammer));
-            Assert.Equal("Mjölnir", english.Translate(Shared.m_name));
-            Assert.Equal("Thor's hammer, reforged from iron and the storm-power of Eikthyr.", english.Translate(Shared.m_description));
+            Assert.Equal("Mjölnir", english.Translate(World.Shared.m_name));
+            Assert.Equal("Thor's hammer, reforged from iron and the storm-power of Eikthyr.", english.Translate(World.Shared.m_description));
             Assert.Equal("$item_sledgeiron", World.Prefab("SledgeIron").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
         }
 
@@ -51,11 +45,11 @@ namespace Mjolnir.Tests
 
             scene.Player.StartAttack(null, false);
 
-            Assert.Equal(20f, Shared.m_damages.m_lightning);
-            Assert.Equal(0f, Shared.m_movementModifier);
+            Assert.Equal(20f, World.Shared.m_damages.m_lightning);
+            Assert.Equal(0f, World.Shared.m_movementModifier);
             Assert.Equal(200f - 55f - 20f, scene.Enemies[0].m_health);
             World.Save((MjolnirConfig.NoMovementPenalty, false));
-            Assert.Equal(-0.15f, Shared.m_movementModifier);
+            Assert.Equal(-0.15f, World.Shared.m_movementModifier);
         }
 
         [Fact]
@@ -66,7 +60,7 @@ namespace Mjolnir.Tests
 
             Assert.True(scene.Player.StartAttack(null, false));
 
-            Attack attack = Shared.m_attack;
+            Attack attack = World.Shared.m_attack;
             Assert.Equal("battleaxe_attack0", attack.m_attackAnimation);
             Assert.Equal(1, attack.m_attackChainLevels);
             Assert.Equal(3f, attack.m_attackRange);
@@ -87,8 +81,8 @@ namespace Mjolnir.Tests
             Assert.Equal(1, World.Count("vfx_battleaxe_hit(Clone)"));
             Assert.Equal(1, World.Count("fx_himminafl_aoe(Clone)"));
             Assert.Equal(0, World.Count("sfx_sledge_swing(Clone)"));
-            Assert.Equal("sfx_sledge_swing", Shared.m_triggerEffect.m_effectPrefabs.Single().m_prefab.name);
-            Assert.Equal("vfx_sledge_hit", Shared.m_hitEffect.m_effectPrefabs.Single().m_prefab.name);
+            Assert.Equal("sfx_sledge_swing", World.Shared.m_triggerEffect.m_effectPrefabs.Single().m_prefab.name);
+            Assert.Equal("vfx_sledge_hit", World.Shared.m_hitEffect.m_effectPrefabs.Single().m_prefab.name);
         }
 
         [Fact]
@@ -103,9 +97,9 @@ namespace Mjolnir.Tests
             HitData.DamageTypes damage = scene.Hammer.GetDamage();
             Assert.Equal(80f, damage.m_blunt);
             Assert.Equal(20f * 80f / 55f, damage.m_lightning, 3);
-            Assert.Equal(3, Shared.m_toolTier);
+            Assert.Equal(3, World.Shared.m_toolTier);
             Assert.Equal(200f - damage.GetTotalDamage(), scene.Enemies[0].m_health, 3);
-            Assert.Equal(6, Shared.m_maxQuality);
+            Assert.Equal(6, World.Shared.m_maxQuality);
             Piece.Requirement[] resources = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "TC_Mjolnir").m_resources;
             Piece.Requirement iron = resources.Single(r => r.m_resItem.name == "Iron");
             Piece.Requirement silver = resources.Single(r => r.m_resItem.name == "Silver");

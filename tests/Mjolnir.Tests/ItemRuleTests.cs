@@ -8,26 +8,20 @@ namespace Mjolnir.Tests
     /// <summary>The rules and error paths that the item, tier and buff jobs rest on.</summary>
     public class ItemRuleTests
     {
-        private static ItemDrop.ItemData.SharedData Shared => World.Prefab("TC_Mjolnir").GetComponent<ItemDrop>().m_itemData.m_shared;
-
         [Fact]
         public void ReloadsSetLightningFromTheBaseAndAnUnreadableFileIsLoggedNotThrown()
         {
             using var scene = new Scene();
             World.Save((MjolnirConfig.LightningDamage, 30f));
             World.Save((MjolnirConfig.LightningDamage, 30f));
-            Assert.Equal(30f, Shared.m_damages.m_lightning);
+            Assert.Equal(30f, World.Shared.m_damages.m_lightning);
 
             string path = World.Plugin.Config.ConfigFilePath;
             File.WriteAllText(path, File.ReadAllText(path).Replace("LightningDamage = 30", "LightningDamage = lots"));
-            for (int wait = 0; wait < 500 && !World.Log.Contains("Config reload failed"); wait++)
-            {
-                System.Threading.Thread.Sleep(10);
-                World.Step();
-            }
+            World.StepUntil(() => World.Log.Contains("Config reload failed"));
 
             Assert.Contains("[Mjolnir] Config reload failed: ", World.Log);
-            Assert.Equal(30f, Shared.m_damages.m_lightning);
+            Assert.Equal(30f, World.Shared.m_damages.m_lightning);
         }
 
         [Fact]
@@ -36,11 +30,11 @@ namespace Mjolnir.Tests
             using var scene = new Scene();
             World.Save((MjolnirConfig.PrimaryAttackFrom, "NoSuchWeapon"));
             Assert.Contains("PrimaryAttackFrom 'NoSuchWeapon' is not a weapon with a primary attack; keeping the slam", World.Log);
-            Assert.Equal("swing_sledge", Shared.m_attack.m_attackAnimation);
+            Assert.Equal("swing_sledge", World.Shared.m_attack.m_attackAnimation);
 
             World.Save((MjolnirConfig.PrimaryAttackFrom, "Battleaxe"), (MjolnirConfig.SingleHitOnly, false));
-            Assert.Equal("battleaxe_attack", Shared.m_attack.m_attackAnimation);
-            Assert.Equal(3, Shared.m_attack.m_attackChainLevels);
+            Assert.Equal("battleaxe_attack", World.Shared.m_attack.m_attackAnimation);
+            Assert.Equal(3, World.Shared.m_attack.m_attackChainLevels);
         }
 
         [Fact]
@@ -55,7 +49,7 @@ namespace Mjolnir.Tests
             World.Save((MjolnirConfig.SwingEffects, SwingEffectsMode.None));
             scene.Player.StartAttack(null, false);
             Assert.Equal(new[] { 1, 1, 2 }, new[] { "sfx_sledge_swing(Clone)", "vfx_sledge_hit(Clone)", "fx_himminafl_aoe(Clone)" }.Select(World.Count));
-            Assert.Equal("sfx_sledge_swing", Shared.m_triggerEffect.m_effectPrefabs.Single().m_prefab.name);
+            Assert.Equal("sfx_sledge_swing", World.Shared.m_triggerEffect.m_effectPrefabs.Single().m_prefab.name);
         }
 
         [Fact]
@@ -66,7 +60,7 @@ namespace Mjolnir.Tests
                 (MjolnirConfig.BluntPerQuality, "55, x, 90"));
 
             Assert.Contains("MaxQuality 9 is not reachable at the forge; using 6", World.Log);
-            Assert.Equal(6, Shared.m_maxQuality);
+            Assert.Equal(6, World.Shared.m_maxQuality);
             Assert.Contains("could not read material 'Iron:x' (use Prefab:Amount)", World.Log);
             Assert.Contains("could not read material ':4' (use Prefab:Amount)", World.Log);
             Assert.Contains("material 'NoSuchOre' not found; left out of the recipe", World.Log);

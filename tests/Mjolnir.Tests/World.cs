@@ -45,11 +45,14 @@ namespace Mjolnir.Tests
             }
         }
 
-        /// <summary>Steps frames until the condition holds, at most ten seconds of game time.</summary>
+        public static ItemDrop.ItemData.SharedData Shared => Prefab("TC_Mjolnir").GetComponent<ItemDrop>().m_itemData.m_shared;
+
+        /// <summary>Steps frames until the condition holds, at most 30 s of game time; a file watcher gets a moment each frame.</summary>
         public static void StepUntil(Func<bool> condition)
         {
-            for (int frame = 0; frame < 500 && !condition(); frame++)
+            for (int frame = 0; frame < 1500 && !condition(); frame++)
             {
+                Thread.Sleep(2);
                 Step();
             }
             Assert.True(condition(), "the world never reached the expected state");
@@ -73,12 +76,7 @@ namespace Mjolnir.Tests
             }
             int reloads = Reloads;
             Plugin.Config.Save();
-            for (int wait = 0; wait < 500 && Reloads == reloads; wait++)
-            {
-                Thread.Sleep(10);
-                Step();
-            }
-            Assert.True(Reloads > reloads, "the plugin did not reload the saved .cfg");
+            StepUntil(() => Reloads > reloads);
         }
 
         private static int Reloads => Log.Split("Config reloaded").Length;
