@@ -109,14 +109,14 @@ namespace TALBENOR.Mjolnir
                 if (hand.HasAttachedObject()) shouldReturn = false;
 
                 // Not exactly spotless, but if it works, it works!
-                if (!isCurrentlyReturning)
+                if (shouldReturn && !isCurrentlyReturning)
                 {
                     // The pull starts only once the thrown hammer has slowed to 2 or less (squared
                     // speed 4), so it first flies out before coming back.
                     isCurrentlyReturning = rb.velocity.sqrMagnitude <= 4f;
                 }
 
-                if (isCurrentlyReturning)
+                if (shouldReturn && isCurrentlyReturning)
                 {
                     rb.AddForceAtPosition((hand.transform.position - transform.position).normalized * returnForce, com.position);
 
