@@ -26,7 +26,7 @@ namespace Mjolnir
         /// Compared with ItemData.m_shared.m_name, the item's display-name token, both in the hit
         /// patch and in UpdateCrackle.
         /// </summary>
-        private const string ItemName = "$item_tc_mjolnir";
+        private const string ItemName = MjolnirItem.NameToken;
         /// <summary>
         /// Looked up once, on the first chain, through ChainEffects; names that yield no prefab are
         /// left out.

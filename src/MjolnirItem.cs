@@ -63,7 +63,7 @@ namespace Mjolnir
         // The iron sledge, iron and Eikthyr's trophy.
         private static readonly (string item, int amount)[] CraftCost =
         {
-            ("SledgeIron", 1), ("Iron", 10), ("TrophyEikthyr", 1),
+            (BasePrefab, 1), ("Iron", 10), ("TrophyEikthyr", 1),
         };
 
         /// <summary>

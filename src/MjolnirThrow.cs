@@ -433,7 +433,7 @@ namespace Mjolnir
             // own name is never checked.
             for (Transform current = transform; current && current != model; current = current.parent)
             {
-                if (current.name == "TC_Mjolnir_aura")
+                if (current.name == MjolnirBuffs.AuraName)
                 {
                     return true;
                 }
@@ -486,7 +486,7 @@ namespace Mjolnir
         private static int CountHammers(Player player)
         {
             // Counts items by their shared name; the result only goes into the return log.
-            return player.GetInventory().GetAllItems().Count(i => i.m_shared.m_name == "$item_tc_mjolnir");
+            return player.GetInventory().GetAllItems().Count(i => i.m_shared.m_name == MjolnirItem.NameToken);
         }
 
         internal static void OnLaunched(MjolnirProjectile hammer, ItemDrop.ItemData item)

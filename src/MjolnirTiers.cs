@@ -150,7 +150,7 @@ namespace Mjolnir
         /// The item is recognised by its shared name token, so any item carrying that token is
         /// patched too.
         /// </summary>
-        private static bool IsMjolnir(ItemDrop.ItemData item) => item != null && item.m_shared.m_name == "$item_tc_mjolnir";
+        private static bool IsMjolnir(ItemDrop.ItemData item) => item != null && item.m_shared.m_name == MjolnirItem.NameToken;
 
         /// <summary>Reads a comma-separated list, skipping unreadable points and padding to the count.</summary>
         private static T[] ParseList<T>(string text, int count, T fallback, Func<string, T> parse)
