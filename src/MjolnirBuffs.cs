@@ -321,9 +321,9 @@ namespace Mjolnir
             aura.transform.SetParent(model, false);
 
             // The hammer's own first mesh, if it has any, for the parts to wrap
-            MeshRenderer lightning = model.GetComponentsInChildren<MeshRenderer>(true)
+            MeshRenderer hammerRenderer = model.GetComponentsInChildren<MeshRenderer>(true)
                 .FirstOrDefault(r => !r.transform.IsChildOf(aura.transform));
-            MeshFilter mesh = lightning ? lightning.GetComponent<MeshFilter>() : null;
+            MeshFilter mesh = hammerRenderer ? hammerRenderer.GetComponent<MeshFilter>() : null;
 
             // One hue for the whole aura, taken from AuraColor
             bool tint = TryAuraHue(out float hue);
@@ -361,7 +361,7 @@ namespace Mjolnir
                         // Order matters: retarget the emitter shape, scale amounts by boost,
                         // recolour, and only then apply spark motion, which replaces speed and
                         // lifetime outright.
-                        Retarget(ps, lightning, mesh);
+                        Retarget(ps, hammerRenderer, mesh);
                         ScaleParticles(ps, boost);
                         if (tint)
                             Recolor(ps, hue);
@@ -381,7 +381,7 @@ namespace Mjolnir
             }
             Log.LogInfo($"[Mjolnir] Aura ({label}) from " + string.Join(" + ", sources.Select(s => s.source))
                         + $" ({sources.Count} of {wanted} layers found): [{string.Join(", ", parts)}], "
-                        + $"wrapped on {(lightning ? lightning.name : "none")}, "
+                        + $"wrapped on {(hammerRenderer ? hammerRenderer.name : "none")}, "
                         + $"colour {(tint ? MjolnirConfig.AuraColor.Value : "original")}, intensity {boost}");
         }
 

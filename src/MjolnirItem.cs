@@ -264,37 +264,37 @@ namespace Mjolnir
 
         private static void ChooseSwingEffects(ItemDrop.ItemData.SharedData own, ItemDrop.ItemData.SharedData donor)
         {
-            EffectList[] cloned;
+            EffectList[] chosen;
             switch (MjolnirConfig.SwingEffects.Value)
             {
                 case SwingEffectsMode.Sledgehammer:
                     // Sledgehammer mode keeps the hammer's own lists even when another weapon's attack
                     // was borrowed.
-                    cloned = new[] { own.m_triggerEffect, own.m_hitEffect, own.m_hitTerrainEffect };
+                    chosen = new[] { own.m_triggerEffect, own.m_hitEffect, own.m_hitTerrainEffect };
                     break;
                 case SwingEffectsMode.None:
-                    cloned = new[] { new EffectList(), new EffectList(), new EffectList() };
+                    chosen = new[] { new EffectList(), new EffectList(), new EffectList() };
                     break;
                 // Any other mode takes the donor's lists when an attack was borrowed and otherwise
                 // falls back to the hammer's own.
                 default:
-                    cloned = donor != null
+                    chosen = donor != null
                                  ? new[] { donor.m_triggerEffect, donor.m_hitEffect, donor.m_hitTerrainEffect }
                                  : new[] { own.m_triggerEffect, own.m_hitEffect, own.m_hitTerrainEffect };
                     break;
             }
             // A missing hit list or a list without prefabs counts as empty, so the configured
             // extras are still added.
-            var hit = cloned[1]?.m_effectPrefabs ?? new EffectList.EffectData[0];
+            var hit = chosen[1]?.m_effectPrefabs ?? new EffectList.EffectData[0];
             var extra = hit.ToList();
             extra.AddRange(MjolnirThrow.EffectsFromList(MjolnirConfig.SwingHitEffects.Value, "Swing hit"));
             // Only the hit list is rebuilt; the trigger and hit-terrain entries are the chosen
             // lists themselves.
             swingEffects = new[]
             {
-                cloned[0],
+                chosen[0],
                 new EffectList { m_effectPrefabs = extra.ToArray() },
-                cloned[2],
+                chosen[2],
             };
             Log.LogInfo($"[Mjolnir] Swing effects ({MjolnirConfig.SwingEffects.Value}): trigger [{Names(swingEffects[0])}], "
                         + $"hit [{Names(swingEffects[1])}], hitTerrain [{Names(swingEffects[2])}]");

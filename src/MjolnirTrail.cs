@@ -96,13 +96,13 @@ namespace Mjolnir
                         if (tinted)
                             MjolnirBuffs.Recolor(ps, hue);
                     }
-                    foreach (TrailRenderer trails in copy.GetComponentsInChildren<TrailRenderer>(true))
+                    foreach (TrailRenderer trailRenderer in copy.GetComponentsInChildren<TrailRenderer>(true))
                     {
-                        trails.widthMultiplier *= width;
+                        trailRenderer.widthMultiplier *= width;
                         if (tinted)
                         {
-                            trails.colorGradient = MjolnirBuffs.Shift(trails.colorGradient, hue);
-                            trails.sharedMaterial = MjolnirBuffs.ShiftMaterial(trails.sharedMaterial, hue);
+                            trailRenderer.colorGradient = MjolnirBuffs.Shift(trailRenderer.colorGradient, hue);
+                            trailRenderer.sharedMaterial = MjolnirBuffs.ShiftMaterial(trailRenderer.sharedMaterial, hue);
                         }
                     }
                     // Line renderers only get the hue shift; their width is left unchanged.

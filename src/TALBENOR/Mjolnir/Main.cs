@@ -122,13 +122,13 @@ namespace TALBENOR.Mjolnir
 
                     // This is a squared distance: 1 means one unit away, and 0.1 means about 0.32
                     // units.
-                    float distance = (hand.transform.position - transform.position).sqrMagnitude;
+                    float distanceSqr = (hand.transform.position - transform.position).sqrMagnitude;
                     // Within one unit the speed cap drops to 15 / 4 = 3.75, so the hammer does not
                     // overshoot the hand.
-                    if (distance > 1f) rb.velocity = Vector3.ClampMagnitude(rb.velocity, maxReturnSpeed);
+                    if (distanceSqr > 1f) rb.velocity = Vector3.ClampMagnitude(rb.velocity, maxReturnSpeed);
                     else rb.velocity = Vector3.ClampMagnitude(rb.velocity, maxReturnSpeed / 4f);
 
-                    if (distance <= 0.1f) grip.Snatch(hand, false);
+                    if (distanceSqr <= 0.1f) grip.Snatch(hand, false);
                 }
             }
 
