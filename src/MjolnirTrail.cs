@@ -15,7 +15,7 @@ using UnityEngine;
 namespace Mjolnir
 {
     /// <summary>
-    /// The heat trail behind the thrown hammer, built once from config and copied from the effect parts
+    /// The lightning trail behind the thrown hammer, built from config and copied from the effect parts
     /// of other prefabs onto the projectile.
     /// </summary>
     internal static class MjolnirTrail
@@ -130,7 +130,7 @@ namespace Mjolnir
                                  + $"[{string.Join(", ", lines)}], intensity {intensity}, colour {(tinted ? MjolnirConfig.AuraColor.Value : "original")}");
         }
 
-        /// <summary>Copies the built trail onto a thrown hammer, the alternate throw's own copy.</summary>
+        /// <summary>Copies the built trail onto the returning hammer, which flies without the projectile.</summary>
         public static void AttachCopy(Transform parent)
         {
             // Whatever trail child the stored prefab holds at this moment is copied; nothing is
